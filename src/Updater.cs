@@ -45,13 +45,14 @@ namespace Plutonium.Updater.Core
             IgnoreNullValues = true
         };
 
-        public Updater(UpdaterInfo info, string installPath, string infoCacheFileName)
+        public Updater(UpdaterInfo info, string installPath, string infoCacheFileName, bool fastVerify = false)
         {
             _updaterInfo = info;
             // Stored as a full path so the prefix test in IsInsideInstallPath and the paths from
             // Directory.GetFiles compare like with like.
             _installPath = Path.GetFullPath(installPath);
             _infoCacheFileName = infoCacheFileName;
+            _fastVerify = fastVerify;
         }
 
         public event EventHandler<int> DownloadStarting;

@@ -1,6 +1,6 @@
 /*
  * Runs Updater against the CDN stand-in: an install into an empty folder, an update of an existing
- * one, the failure paths, an unnamed cache and Launch.
+ * one, fast verify, the failure paths, an unnamed cache and Launch.
  */
 using System;
 using System.Collections.Generic;
@@ -95,6 +95,20 @@ namespace Plutonium.Updater.Core.Tests
             Assert.False(File.Exists(Local("logs/stray.tmp")));
             Assert.True(File.Exists(Local("listed.tmp")));
             Assert.True(File.Exists(Local("other.dat")));
+        }
+
+        [Theory]
+        [InlineData(true, "wrong")]
+        [InlineData(false, "right")]
+        public async Task FastVerifyKeepsAFileOfTheListedSize(bool fastVerify, string expected)
+        {
+            Directory.CreateDirectory(_install);
+            File.WriteAllText(Local("sized.txt"), "wrong");
+            var info = new UpdaterInfo { Manifests = { _cdn.AddManifest(1, _cdn.AddFile("sized.txt", "right")) } };
+
+            await new Updater(info, _install, null, fastVerify).Run();
+
+            Assert.Equal(expected, File.ReadAllText(Local("sized.txt")));
         }
 
         [Theory]
