@@ -16,7 +16,7 @@ var infoUrl = args.Length > 0 ? args[0] : profile.UpdaterInfoUrl;
 var folder = args.Length > 1 ? args[1] : Path.Combine(Directory.GetCurrentDirectory(), profile.PlutoniumFolderName);
 try
 {
-    var info = await HTTP.GetJsonAsync<UpdaterInfo>(infoUrl);
+    var info = await HTTP.GetJsonAsync<UpdaterInfo>(infoUrl) ?? throw new InvalidDataException(infoUrl + " is not JSON");
     var updater = new Updater(info, folder, "info-cache.json");
     Console.WriteLine("First install: " + updater.IsFirstInstall());
     updater.DownloadStarting += (sender, count) => Console.WriteLine("Checking " + count + " files");
@@ -34,7 +34,7 @@ try
     }
     return 0;
 }
-catch (Exception exc) when (exc is UpdateException || exc is HttpRequestException)
+catch (Exception exc) when (exc is UpdateException || exc is HttpRequestException || exc is InvalidDataException)
 {
     Console.Error.WriteLine(exc.Message);
     return 1;

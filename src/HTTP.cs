@@ -40,9 +40,9 @@ namespace Plutonium.Updater.Core
             var response = await _httpClient.GetAsync(url);
             response.EnsureSuccessStatusCode();
 
-            // Any media type other than exactly application/json yields default, which is null for
-            // reference types, instead of an error.
-            if (response.Content.Headers.ContentType.MediaType != "application/json")
+            // Any media type other than exactly application/json, or none, yields default, which is
+            // null for reference types, instead of an error.
+            if (response.Content.Headers.ContentType?.MediaType != "application/json")
             {
                 return default;
             }
@@ -64,8 +64,10 @@ namespace Plutonium.Updater.Core
             EnsureDefaultHeaders();
             // Streams the body into the caller's stream without buffering it whole; the caller
             // owns the destination.
-            var stream = await _httpClient.GetStreamAsync(url);
-            await stream.CopyToAsync(destination);
+            using (var stream = await _httpClient.GetStreamAsync(url))
+            {
+                await stream.CopyToAsync(destination);
+            }
         }
     }
 }

@@ -129,8 +129,9 @@ namespace Plutonium.Updater.Core
            
             foreach (var manifestUrl in _updaterInfo.Manifests)
             {
-                var manifest = await HTTP.GetJsonAsync<UpdateManifest>(manifestUrl);
-                foreach (var file in manifest?.Files)
+                var manifest = await HTTP.GetJsonAsync<UpdateManifest>(manifestUrl)
+                    ?? throw new InvalidDataException("Manifest " + manifestUrl + " is not JSON");
+                foreach (var file in manifest.Files)
                 {
                     // Files are addressed by content: the download URL is the manifest's base URL
                     // with the hex hash appended.
@@ -191,7 +192,7 @@ namespace Plutonium.Updater.Core
                             }
                         }
                     }
-                    WebClient webClient = new WebClient();
+                    using WebClient webClient = new WebClient();
                     webClient.DownloadProgressChanged += delegate (object sender, DownloadProgressChangedEventArgs e)
                     {
                         OnDownloadProgress(e.ProgressPercentage);
@@ -256,7 +257,7 @@ namespace Plutonium.Updater.Core
 
         public void Launch(string args = "")
         {
-            string fullPath = Path.GetFullPath(Path.Combine(_installPath, _launchTarget));
+            string fullPath = Path.GetFullPath(Path.Combine(_installPath, _launchTarget ?? ""));
             if (!CanLaunch() || !File.Exists(fullPath))
             {
                 throw new Exception("Launch prerequisites not met");

@@ -1,6 +1,6 @@
 /*
  * Runs Updater against the CDN stand-in: an install into an empty folder, an update of an existing
- * one, fast verify, the failure paths, an unnamed cache and Launch.
+ * one, fast verify, the failure paths, a manifest that is not JSON, an unnamed cache and Launch.
  */
 using System;
 using System.Collections.Generic;
@@ -129,6 +129,17 @@ namespace Plutonium.Updater.Core.Tests
             Assert.Equal(name, exc.File.Name);
             Assert.Equal(3, exc.File.DownloadAttempts);
             Assert.False(File.Exists(Local(name)));
+            Assert.True(updater.IsFirstInstall());
+        }
+
+        [Fact]
+        public async Task RunRejectsAManifestThatIsNotJson()
+        {
+            File.WriteAllText(Path.Combine(_cdn.Root, "manifest.txt"), "{}");
+            var updater = new Updater(new UpdaterInfo { Manifests = { _cdn.Url + "manifest.txt" } }, _install, "cache.json");
+
+            await Assert.ThrowsAsync<InvalidDataException>(updater.Run);
+
             Assert.True(updater.IsFirstInstall());
         }
 
