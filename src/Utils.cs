@@ -5,9 +5,6 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using System.Text.Json;
-using System.Net.Http;
-using System.Net.Http.Headers;
 
 namespace Plutonium.Updater.Core
 {
